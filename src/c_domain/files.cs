@@ -386,7 +386,7 @@ namespace domain.files
         {            
             DataSQL Context = new DataSQL(new DataConfig.Server());
             Context.UpdateData(new data.sql.v1.DB.DBRequest { 
-                type=DBRequest.TypeAction.DBUpd, 
+                type=DBRequest.RequestType.update, 
                 table="MASIVO_PROCESO", 
                 condition= string.Format("C_EMPRESA='{0}' and C_MASIVO_PROCESO='{1}'", (CodigoEmpresa ?? "").Replace("'", "''"), (CodigoProceso ?? "").Replace("'", "''")),
                 items=new List<DBRequest.ItemDBRequest>(){

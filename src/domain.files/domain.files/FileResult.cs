@@ -88,7 +88,7 @@ namespace domain.files
 
             byte[] FileData = File.ReadAllBytes(FilePath);
 
-            AddFile(FileData, Path.GetFileName(FilePath));
+            AddFile(FileData, FileName);
         }
 
         public bool SaveFiles()
