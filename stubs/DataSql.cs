@@ -140,7 +140,7 @@ namespace data.sql.v1.Core
 
         public DBResponse RunCommand(string sql)
         {
-            return Execute(sql, new DBRequest.ItemDBRequest[0]);
+            return RunQuery(sql);
         }
 
         public DBResponse RunQuery(DBRequest request, string rules, string field)
