@@ -25,8 +25,8 @@ namespace domain.files.Tests
         {
             { "cab", new Dictionary<string, object>() { { "nombre", "Juan" }, { "ruc", null } } },
             { "items", new List<Dictionary<string, object>>() {
-                new Dictionary<string, object>() { { "producto", "Lapiz" }, { "cantidad", 3 } },
-                new Dictionary<string, object>() { { "producto", "Borrador" }, { "cantidad", 5 } } } }
+                new Dictionary<string, object>() { { "producto", "Lapiz" }, { "cantidad", 3 }, { "nota", null } },
+                new Dictionary<string, object>() { { "producto", "Borrador" }, { "cantidad", 5 }, { "nota", "urgente" } } } }
         };
 
         static FormatTests()
@@ -112,13 +112,13 @@ namespace domain.files.Tests
             htmlContext.SetTagFactory(tagProcessorFactory);
             var pipeline = new iTextSharp.tool.xml.pipeline.css.CssResolverPipeline(new StyleAttrCSSResolver(cssFiles),
                 new HtmlPipeline(htmlContext, new iTextSharp.tool.xml.pipeline.end.PdfWriterPipeline(document, writer)));
-            new XMLParser(new XMLWorker(pipeline, true), Encoding.UTF8).Parse(new StringReader("<html><body>" + Table + "</body></html>"));
+            new XMLParser(new XMLWorker(pipeline, true), Encoding.UTF8).Parse(new StringReader("<html><body>" + Table.Replace("<td>{{cantidad}}</td>", "<td>{{cantidad}}</td><td></td><td>{{nota}}</td>") + "</body></html>"));
             document.Close();
 
             var text = Text(output.ToArray());
             Assert.Contains("ProductoCantidad", text);
             Assert.Contains("Lapiz3", text);
-            Assert.Contains("Borrador5", text);
+            Assert.Contains("Borrador5urgente", text);
             Assert.DoesNotContain("{{", text);
         }
     }

@@ -91,7 +91,7 @@ namespace domain.files
                                                     string innerHtml = td.InnerHtml;
                                                     foreach (var dict_col in d_row)
                                                     {
-                                                        innerHtml = innerHtml.Replace("{{" + dict_col.Key + "}}", dict_col.Value.ToString());
+                                                        innerHtml = innerHtml.Replace("{{" + dict_col.Key + "}}", Convert.ToString(dict_col.Value));
                                                     }
                                                     newNode.InnerHtml = innerHtml;
                                                     HtmlF.DocumentNode.SelectSingleNode(string.Format("//table[@id='{1}']/tbody/tr[@id='{0}']", IdTrCreated, Data.Key)).AppendChild(newNode);

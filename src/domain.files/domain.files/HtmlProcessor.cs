@@ -97,8 +97,8 @@ namespace domain.files
 
                                     foreach (PdfPCell cell in cells)
                                     {
-                                        string clave = cell.Column.CompositeElements[0].Chunks[0].ToString().Trim();
-                                        PdfPCell _New_Cell = new PdfPCell(cell);
+                                        string clave = cell?.Column.CompositeElements.FirstOrDefault()?.Chunks.FirstOrDefault()?.ToString().Trim() ?? "";
+                                        PdfPCell _New_Cell = cell == null ? null : new PdfPCell(cell);
 
                                         if (clave.Length != 0)
                                         {
@@ -108,7 +108,7 @@ namespace domain.files
                                             {
                                                 Phrase phrase = new Phrase(0, cell.Column.CompositeElements[0].Chunks[0]);
                                                 phrase.Clear();
-                                                phrase.Add(_Row[_keym].ToString());
+                                                phrase.Add(Convert.ToString(_Row[_keym]));
 
                                                 _New_Cell.Phrase = phrase;
                                             }
