@@ -185,7 +185,7 @@ namespace domain.files
                     tagProcessorFactory.RemoveProcessor("img");
                     tagProcessorFactory.AddProcessor("img", ctp);
 
-                    XMLWorkerFontProvider fontProvider = new XMLWorkerFontProvider("￼"); 
+                    XMLWorkerFontProvider fontProvider = new XMLWorkerFontProvider(XMLWorkerFontProvider.DONTLOOKFORFONTS); 
                     CssAppliers cssAppliers = new CssAppliersImpl(fontProvider); 
                     
                     HtmlPipelineContext htmlContext = new HtmlPipelineContext(cssAppliers);                    

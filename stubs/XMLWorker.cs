@@ -75,6 +75,8 @@ namespace iTextSharp.tool.xml
 
     public class XMLWorkerFontProvider
     {
+        public const string DONTLOOKFORFONTS = "\ufffc";
+
         public XMLWorkerFontProvider(string fontsPath)
         {
         }
