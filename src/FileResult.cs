@@ -30,13 +30,13 @@ namespace domain.files
 
         public string SaveTemporal()
         {
-            string destinationFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temporal", Guid.NewGuid().ToString());
+            string destinationFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temporal", Guid.NewGuid().ToString());
 
-            if (!Directory.Exists(destinationFile)) { Directory.CreateDirectory(destinationFile); }
+            if (!Directory.Exists(destinationFolder)) { Directory.CreateDirectory(destinationFolder); }
 
-            string exportFile = Path.Combine(destinationFile, nameFile);
+            string exportFile = Path.Combine(destinationFolder, nameFile);
 
-            string baseFolder = Path.GetFullPath(destinationFile).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string baseFolder = Path.GetFullPath(destinationFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!Path.GetFullPath(exportFile).StartsWith(baseFolder, StringComparison.OrdinalIgnoreCase))
                 throw new Exception("El nombre del archivo no es válido");
 
@@ -146,12 +146,12 @@ namespace domain.files
 
             byte[] FileData = File.ReadAllBytes(FilePath);
 
-            FileResult reuslt = Upload(FileData, Path.GetFileName(FilePath), FileObs, null, NameContainer, ForceSaveLocal, SaveTemporal,DestinoDB, DestinoTable);
+            FileResult result = Upload(FileData, Path.GetFileName(FilePath), FileObs, null, NameContainer, ForceSaveLocal, SaveTemporal,DestinoDB, DestinoTable);
 
             if(DeleteAfter)
                 File.Delete(FilePath);
 
-            return reuslt;
+            return result;
         }
 
         public static FileResult Upload(byte[] FileData, string FileName, string FileObs = "", string CodigoFormato = null, string NameContainer = "Sin-Asignar", bool ForceSaveLocal = false, string SaveTemporal = "&", string DestinoDB = "SRVSQL_FILE", string DestinoTable = "W_ARCHIVO")

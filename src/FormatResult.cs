@@ -22,11 +22,11 @@ namespace domain.files
 
         public string NameFileTemporal()
         {
-            string destinationFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temporal", Guid.NewGuid().ToString());
+            string destinationFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temporal", Guid.NewGuid().ToString());
 
-            if (!Directory.Exists(destinationFile)) { Directory.CreateDirectory(destinationFile); }
+            if (!Directory.Exists(destinationFolder)) { Directory.CreateDirectory(destinationFolder); }
 
-            string exportFile = Path.Combine(destinationFile, nombre_archivo);
+            string exportFile = Path.Combine(destinationFolder, nombre_archivo);
 
             return exportFile;
         }
