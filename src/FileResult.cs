@@ -72,8 +72,7 @@ namespace domain.files
 
         public void AddFile(byte[] FileData, string FileName, string Observacion = "")
         {
-            DataRow _row;
-            _row = _table.NewRow();
+            DataRow _row = _table.NewRow();
             _row["C_ARCHIVO"] = _table.Rows.Count + 1;
             _row["NOMBRE_ARCHIVO"] = FileName;
             _row["ARCHIVO"] = FileData;
@@ -266,11 +265,11 @@ namespace domain.files
 
                         string BlobReferenceName = string.Format("{0}-{1}-{2}{3}", DateTime.Now.ToString("dd-HHmmss"), TotalFilesContainer, Guid.NewGuid().ToString(), FileExtension);
                         CloudBlob _blob = container.GetBlobReference(BlobReferenceName);
-                        _blob.UploadByteArray(FileData.ToArray(), new BlobRequestOptions { Timeout = TimeSpan.FromMinutes(20) });
+                        _blob.UploadByteArray(FileData, new BlobRequestOptions { Timeout = TimeSpan.FromMinutes(20) });
 
-                        _request.add_item("URL_BLOB", _blob.Uri.AbsoluteUri.ToString());
+                        _request.add_item("URL_BLOB", _blob.Uri.AbsoluteUri);
 
-                        result.blobUrl = _blob.Uri.AbsoluteUri.ToString();
+                        result.blobUrl = _blob.Uri.AbsoluteUri;
                     }
                     else
                     {

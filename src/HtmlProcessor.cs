@@ -76,13 +76,13 @@ namespace domain.files
                     if (attributes.ContainsKey("id"))
                     {
                         
-                        if (rowByAdded.ContainsKey(attributes["id"].ToString()))
+                        if (rowByAdded.ContainsKey(attributes["id"]))
                         {
                             
-                            if (Utils.IsList(rowByAdded[attributes["id"].ToString()]))
+                            if (Utils.IsList(rowByAdded[attributes["id"]]))
                             {
 
-                                List<Dictionary<string, object>> _ResultSet = rowByAdded[attributes["id"].ToString()] as List<Dictionary<string, object>>;
+                                List<Dictionary<string, object>> _ResultSet = rowByAdded[attributes["id"]] as List<Dictionary<string, object>>;
 
                                 PdfPRow _RowModel = new PdfPRow(_NewTable.Rows[1]);
                                 _NewTable.Rows.RemoveAt(1);

@@ -46,9 +46,7 @@ namespace domain.files
                 }
                 result.data = ((List<Dictionary<string, object>>)response.result.rows)[0];
 
-                string contenido_html = result.data["CONTENIDO"].ToString();
-                
-                result.html = contenido_html;
+                result.html = result.data["CONTENIDO"].ToString();
 
                 if (DataRef != null)
                 {
@@ -361,7 +359,7 @@ namespace domain.files
                 }
                 
                 var wb = new XLWorkbook();
-                var ws = wb.Worksheets.Add(dtData, "Data");
+                wb.Worksheets.Add(dtData, "Data");
 
                 foreach (KeyValuePair<string, DataTable> pair_tabs in dictTabs)
                 {
@@ -401,7 +399,7 @@ namespace domain.files
                 new DBRequest.ItemDBRequest(){ name="script", value="gbl_obtener_estructura_masivo"},
                 new DBRequest.ItemDBRequest(){ name="masivo", value=CodigoProceso },
             } };
-            var response = Context.RunQuery(request, Context.ConfigServer._transactRules, Context.ConfigServer._transactField);
+            Context.RunQuery(request, Context.ConfigServer._transactRules, Context.ConfigServer._transactField);
         }
     }
 }
